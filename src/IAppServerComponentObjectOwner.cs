@@ -1,0 +1,10 @@
+namespace Torretra.MWS.Server.Core
+{
+    public interface IAppServerComponentObjectOwner
+    {
+		object AppServerComponentObject
+		{
+			get;
+		}
+    }
+}
