@@ -1,6 +1,5 @@
 using System;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
-using Torretra.Core.Interfaces.Controls;
 
 namespace Torretra.MWS.Server.Core
 {

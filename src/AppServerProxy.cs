@@ -8,7 +8,6 @@ namespace Torretra.MWS.Server.Core
     using System.Runtime.Serialization.Formatters.Binary;
     using System.IO;
     using Torretra.MWS.Common.Interfaces;
-    using Torretra.Helpers;
     using Torretra.Core.Logger;
 
     internal class AppServerProxyFactory : MarshalByRefObject, IAppServerProxyFactory

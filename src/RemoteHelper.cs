@@ -9,7 +9,6 @@ namespace Torretra.MWS.Server.Core
     using System.Collections;
     using Torretra.MWS.Common.Interfaces;
     using Torretra.MWS.Server.Common;
-    using Torretra.Helpers;
     using Torretra.Core.Configuration;
     using Torretra.Core.Information;
 

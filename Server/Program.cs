@@ -1,0 +1,9 @@
+namespace Torretra.MWS.Server
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+        }
+    }
+}
