@@ -6,8 +6,6 @@ namespace SqlServerStandIn
 {
     internal static class Program
     {
-        private static readonly ManualResetEvent Stopped = new ManualResetEvent(false);
-
         private static int Main(string[] args)
         {
             if (args.Length < 2)
@@ -17,17 +15,10 @@ namespace SqlServerStandIn
             }
             string[] scripts = new string[args.Length - 2];
             Array.Copy(args, 2, scripts, 0, scripts.Length);
-            using (StandInServer server = new StandInServer())
-            {
-                server.Start(int.Parse(args[0]), args[1], scripts);
-                Console.WriteLine("SQL Server stand-in listening on 127.0.0.1:{0}, data in {1} (Ctrl+C stops)", server.Port, args[1]);
-                Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)
-                {
-                    e.Cancel = true;
-                    Stopped.Set();
-                };
-                Stopped.WaitOne();
-            }
+            StandInServer server = new StandInServer();
+            server.Start(int.Parse(args[0]), args[1], scripts);
+            Console.WriteLine("SQL Server stand-in listening on 127.0.0.1:{0}, data in {1} (Ctrl+C stops)", server.Port, args[1]);
+            Thread.Sleep(Timeout.Infinite);
             return 0;
         }
     }

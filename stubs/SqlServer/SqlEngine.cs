@@ -1,17 +1,14 @@
-// Stand-in for Microsoft SQL Server: the SQLite store, one connection shared under a lock.
+// Stand-in for Microsoft SQL Server: the SQLite file, one connection shared under a lock; one client at a time owns a transaction.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Threading;
 using Mono.Data.Sqlite;
 
 namespace SqlServerStandIn
 {
-    /// <summary>The SQLite file behind the stand-in; one client connection at a time owns its transaction.</summary>
     internal sealed class SqlEngine
     {
-        private const int LockTimeoutSeconds = 20;
         private readonly object sync = new object();
         private readonly string file;
         private SqliteConnection connection;
@@ -20,9 +17,10 @@ namespace SqlServerStandIn
         public SqlEngine(string file)
         {
             this.file = file;
+            Open();
         }
 
-        public void Open()
+        private void Open()
         {
             connection = new SqliteConnection(String.Format("Data Source={0};Pooling=False", file));
             connection.Open();
@@ -34,28 +32,20 @@ namespace SqlServerStandIn
         {
             lock (sync)
             {
-                if (connection != null)
-                {
-                    connection.Dispose();
-                    connection = null;
-                }
+                connection.Dispose();
+                connection = null;
             }
         }
 
-        #region Locking and transactions
-
-        /// <summary>Takes the lock, waiting while another client connection holds a transaction.</summary>
+        /// <summary>Takes the lock, waiting (20 s at most) while another client holds a transaction; Exit even if it throws.</summary>
         public void Enter(object who)
         {
             Monitor.Enter(sync);
-            DateTime until = DateTime.UtcNow.AddSeconds(LockTimeoutSeconds);
             while (owner != null && owner != who)
             {
-                TimeSpan left = until - DateTime.UtcNow;
-                if (left <= TimeSpan.Zero || !Monitor.Wait(sync, left))
+                if (!Monitor.Wait(sync, 20000))
                 {
-                    Monitor.Exit(sync);
-                    throw new StandInException("Lock request time out period exceeded.");
+                    throw new Exception("Lock request time out period exceeded.");
                 }
             }
         }
@@ -77,23 +67,15 @@ namespace SqlServerStandIn
             return true;
         }
 
-        /// <summary>Commits or rolls back the caller's transaction; false when it had none.</summary>
-        public bool End(object who, bool commit)
+        public void End(object who, bool commit)
         {
             if (owner != who)
             {
-                return false;
+                throw new Exception(String.Format("The {0} TRANSACTION request has no corresponding BEGIN TRANSACTION.", commit ? "COMMIT" : "ROLLBACK"));
             }
-            try
-            {
-                Query(commit ? "COMMIT" : "ROLLBACK", null);
-            }
-            finally
-            {
-                owner = null;
-                Monitor.PulseAll(sync);
-            }
-            return true;
+            owner = null;
+            Monitor.PulseAll(sync);
+            Query(commit ? "COMMIT" : "ROLLBACK", null);
         }
 
         /// <summary>Rolls back what a closed or reset client connection left open.</summary>
@@ -108,20 +90,16 @@ namespace SqlServerStandIn
             }
         }
 
-        #endregion
-
-        /// <summary>Runs one SQLite statement, the @names bound, and buffers its rows.</summary>
         public QueryResult Query(string sql, Dictionary<string, object> parameters)
         {
             using (SqliteCommand command = connection.CreateCommand())
             {
                 command.CommandText = sql;
-                if (parameters != null)
+                foreach (KeyValuePair<string, object> pair in parameters ?? new Dictionary<string, object>())
                 {
-                    foreach (KeyValuePair<string, object> pair in parameters)
-                    {
-                        command.Parameters.Add(new SqliteParameter(pair.Key, ToSqlite(pair.Value)));
-                    }
+                    object value = pair.Value is DateTime || pair.Value is Guid ? TdsType.ToText(pair.Value) : pair.Value;
+                    value = value is bool ? (object)((bool)value ? 1L : 0L) : value is decimal ? Convert.ToDouble(value) : value ?? DBNull.Value;
+                    command.Parameters.Add(new SqliteParameter(pair.Key, value));
                 }
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
@@ -147,89 +125,39 @@ namespace SqlServerStandIn
             }
         }
 
-        #region Procedures, backup and restore
-
-        public string ProcedureText(string name)
+        /// <summary>Saves a procedure's definition or, given none, finds it (null when there is none).</summary>
+        public string Procedure(string name, string definition)
         {
-            QueryResult result = Query("SELECT definition FROM __standin_procedures WHERE name = @n", Parameter(name));
+            QueryResult result = Query(definition == null ? "SELECT definition FROM __standin_procedures WHERE name = @n" : "INSERT OR REPLACE INTO __standin_procedures VALUES(@n, @d)",
+                new Dictionary<string, object> { { "@n", name }, { "@d", definition } });
             return result.Rows.Count == 0 ? null : (string)result.Rows[0][0];
         }
 
-        public void SaveProcedure(string name, string definition)
+        /// <summary>BACKUP DATABASE: a copy of the SQLite file; RESTORE DATABASE: the copy put back.</summary>
+        public void Copy(string path, bool restore)
         {
-            Dictionary<string, object> parameters = Parameter(name);
-            parameters.Add("@d", definition);
-            Query("INSERT OR REPLACE INTO __standin_procedures(name, definition) VALUES(@n, @d)", parameters);
-        }
-
-        public void DropProcedure(string name)
-        {
-            Query("DELETE FROM __standin_procedures WHERE name = @n", Parameter(name));
-        }
-
-        /// <summary>BACKUP DATABASE: a consistent copy of the SQLite file.</summary>
-        public void Backup(string path)
-        {
-            if (File.Exists(path))
+            if (!restore)
             {
                 File.Delete(path);
+                Query("VACUUM INTO @n", new Dictionary<string, object> { { "@n", path } });
             }
-            Query("VACUUM INTO @n", Parameter(path));
-        }
-
-        /// <summary>RESTORE DATABASE: replaces the SQLite file with the copy and reopens it.</summary>
-        public void Restore(string path)
-        {
-            if (!File.Exists(path))
+            else if (!File.Exists(path))
             {
-                throw new StandInException(String.Format("Cannot open backup device '{0}'. Operating system error 2(The system cannot find the file specified.).", path));
+                throw new Exception(String.Format("Cannot open backup device '{0}'. Operating system error 2(The system cannot find the file specified.).", path));
             }
-            if (owner != null)
+            else if (owner != null)
             {
-                throw new StandInException("Exclusive access could not be obtained because the database is in use.");
+                throw new Exception("Exclusive access could not be obtained because the database is in use.");
             }
-            connection.Dispose();
-            File.Copy(path, file, true);
-            Open();
-        }
-
-        #endregion
-
-        private static Dictionary<string, object> Parameter(string value)
-        {
-            Dictionary<string, object> parameters = new Dictionary<string, object>();
-            parameters.Add("@n", value);
-            return parameters;
-        }
-
-        /// <summary>Values as SQLite keeps them: bit as 0/1, datetime as ISO text, uniqueidentifier as text.</summary>
-        private static object ToSqlite(object value)
-        {
-            if (value == null)
+            else
             {
-                return DBNull.Value;
+                connection.Dispose();
+                File.Copy(path, file, true);
+                Open();
             }
-            if (value is bool)
-            {
-                return (bool)value ? 1L : 0L;
-            }
-            if (value is DateTime)
-            {
-                return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-            }
-            if (value is Guid || value is TimeSpan)
-            {
-                return value.ToString();
-            }
-            if (value is decimal || value is float)
-            {
-                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
-            }
-            return value;
         }
     }
 
-    /// <summary>The buffered outcome of one SQLite statement.</summary>
     internal sealed class QueryResult
     {
         public readonly string[] Names;
@@ -241,15 +169,6 @@ namespace SqlServerStandIn
         {
             Names = new string[columns];
             Types = new string[columns];
-        }
-    }
-
-    /// <summary>An error the stand-in reports to the client as SQL Server would.</summary>
-    internal sealed class StandInException : Exception
-    {
-        public StandInException(string message)
-            : base(message)
-        {
         }
     }
 }

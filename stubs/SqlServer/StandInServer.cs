@@ -9,10 +9,7 @@ using System.Threading;
 
 namespace SqlServerStandIn
 {
-    /// <summary>
-    /// A small stand-in for Microsoft SQL Server: serves TDS 7.4 on 127.0.0.1 and keeps the data in a SQLite file.
-    /// Tests start it inside their process and connect with <see cref="ConnectionString"/>.
-    /// </summary>
+    /// <summary>Serves TDS 7.4 on 127.0.0.1 with the data in a SQLite file; tests start it in their process.</summary>
     public sealed class StandInServer : IDisposable
     {
         private static readonly Regex GoLine = new Regex(@"^[ \t]*GO[ \t]*;?[ \t]*\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
@@ -20,7 +17,7 @@ namespace SqlServerStandIn
         private SqlEngine engine;
         private TcpListener listener;
         private int port;
-        private int nextSpid = 51;
+        private int nextSpid = 50;
 
         /// <summary>The TCP port served (the one chosen by the system when Start was given 0).</summary>
         public int Port
@@ -28,23 +25,17 @@ namespace SqlServerStandIn
             get { return port; }
         }
 
-        /// <summary>A SqlClient connection string for this server.</summary>
         public string ConnectionString
         {
-            get { return String.Format("Data Source=127.0.0.1,{0};Initial Catalog=MWS;User ID=sa;Password=x;Pooling=true", port); }
+            get { return String.Format("Data Source=127.0.0.1,{0};Initial Catalog=MWS;User ID=sa;Password=x", port); }
         }
 
-        /// <summary>Opens (or creates) the SQLite file, runs the scripts (batches split at GO lines) and starts listening.</summary>
         public void Start(int port, string dbFile, params string[] scripts)
         {
             engine = new SqlEngine(dbFile);
-            engine.Open();
-            if (scripts != null)
+            foreach (string script in scripts ?? new string[0])
             {
-                foreach (string script in scripts)
-                {
-                    ExecuteScript(File.ReadAllText(script));
-                }
+                ExecuteScript(File.ReadAllText(script));
             }
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -54,24 +45,20 @@ namespace SqlServerStandIn
             accept.Start();
         }
 
-        /// <summary>Runs T-SQL batches separated by GO lines; "already exists" errors are logged and skipped.</summary>
+        /// <summary>Runs batches split at GO lines; "already exists" (a second start) is logged and skipped.</summary>
         public void ExecuteScript(string script)
         {
             foreach (string batch in GoLine.Split(script))
             {
-                if (batch.Trim().Length == 0)
-                {
-                    continue;
-                }
-                engine.Enter(this);
                 try
                 {
-                    new TSqlRunner(engine, null, new TdsResponse(null)).RunBatch(batch, TSqlRunner.NewVariables());
+                    engine.Enter(this);
+                    new TSqlRunner(engine, new TdsResponse(), batch).Run();
                 }
                 catch (Exception ex)
                 {
                     string message = TdsSession.MessageOf(ex);
-                    if (message.IndexOf("already exists", StringComparison.OrdinalIgnoreCase) < 0 && message.IndexOf("UNIQUE constraint failed", StringComparison.OrdinalIgnoreCase) < 0)
+                    if (!message.Contains("already exists") && !message.Contains("UNIQUE constraint failed"))
                     {
                         throw new InvalidOperationException(String.Format("Script batch failed: {0}\n{1}", message, batch), ex);
                     }
@@ -84,7 +71,6 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>Stops listening, drops the client connections and closes the SQLite file.</summary>
         public void Stop()
         {
             if (listener != null)
@@ -124,28 +110,26 @@ namespace SqlServerStandIn
             }
         }
 
+        /// <summary>Accepts clients, one thread each, until Stop stops the listener.</summary>
         private void AcceptLoop()
         {
             TcpListener current = listener;
-            while (true)
+            try
             {
-                TcpClient client;
-                try
+                while (true)
                 {
-                    client = current.AcceptTcpClient();
+                    TdsSession session = new TdsSession(this, engine, current.AcceptTcpClient(), ++nextSpid);
+                    lock (sessions)
+                    {
+                        sessions.Add(session);
+                    }
+                    Thread thread = new Thread(session.Run);
+                    thread.IsBackground = true;
+                    thread.Start();
                 }
-                catch (Exception)
-                {
-                    return;
-                }
-                TdsSession session = new TdsSession(this, engine, client, Interlocked.Increment(ref nextSpid));
-                lock (sessions)
-                {
-                    sessions.Add(session);
-                }
-                Thread thread = new Thread(session.Run);
-                thread.IsBackground = true;
-                thread.Start();
+            }
+            catch (Exception)
+            {
             }
         }
     }

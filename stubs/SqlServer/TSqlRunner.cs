@@ -1,121 +1,84 @@
-// Stand-in for Microsoft SQL Server: the T-SQL the project sends, run on SQLite.
+// Stand-in for Microsoft SQL Server: IF, BEGIN...END, DECLARE, SET, SELECT @v =, EXEC, RETURN, CREATE PROCEDURE, BACKUP, RESTORE; the rest on SQLite.
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SqlServerStandIn
 {
-    /// <summary>
-    /// Runs a T-SQL batch or procedure: IF [NOT] EXISTS/ELSE, BEGIN...END, DECLARE, SET, SELECT @v = ..., EXEC, RETURN,
-    /// CREATE/DROP PROCEDURE, BEGIN TRAN/COMMIT/ROLLBACK, BACKUP/RESTORE DATABASE; other statements go to SQLite with the variables bound.
-    /// </summary>
     internal sealed class TSqlRunner
     {
-        private const string StatementWords = " SELECT INSERT UPDATE DELETE SET DECLARE EXEC EXECUTE IF BEGIN RETURN CREATE DROP ALTER PRINT BACKUP RESTORE COMMIT ROLLBACK TRUNCATE USE WHILE ";
+        /// <summary>Tokens: s(tring), q(uoted name), v(ariable), w(ord), p(unctuation); blanks and comments skipped.</summary>
+        private static readonly Regex TokenPattern = new Regex(@"\s+|--[^\n]*|/\*.*?(\*/|$)|(?<s>N?'([^']|'')*'?)|\[(?<q>[^\]]*)\]?|""(?<q>[^""]*)""?|(?<v>@[\w@#$]*)|(?<w>[\w#][\w@#$]*)|(?<p>.)",
+            RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture);
+        private const string StatementWords = " SELECT INSERT UPDATE DELETE SET DECLARE EXEC EXECUTE IF BEGIN RETURN CREATE DROP ALTER BACKUP RESTORE ";
+        public readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private readonly SqlEngine engine;
-        private readonly TdsSession session;
         private readonly TdsResponse response;
-        private string sql;
-        private List<TSqlToken> tokens;
-        private Dictionary<string, object> variables;
+        private readonly string sql;
+        private readonly List<TSqlToken> tokens = new List<TSqlToken>();
+        private readonly List<string> parameters = new List<string>();
         private bool returned;
-        private object returnStatus;
+        public int Status;
 
-        public TSqlRunner(SqlEngine engine, TdsSession session, TdsResponse response)
+        public TSqlRunner(SqlEngine engine, TdsResponse response, string sql)
         {
             this.engine = engine;
-            this.session = session;
             this.response = response;
+            this.sql = sql;
+            Tokenize();
         }
 
-        public static Dictionary<string, object> NewVariables()
+        public void Run()
         {
-            return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-        }
-
-        /// <summary>The value of a name in a procedure's parameter list (null when absent).</summary>
-        public static object Lookup(List<KeyValuePair<string, object>> values, string name)
-        {
-            foreach (KeyValuePair<string, object> pair in values)
-            {
-                if (String.Equals(pair.Key, name, StringComparison.OrdinalIgnoreCase))
-                {
-                    return pair.Value;
-                }
-            }
-            return null;
-        }
-
-        public void RunBatch(string batch, Dictionary<string, object> batchVariables)
-        {
-            sql = batch;
-            tokens = TSqlToken.Split(batch);
-            variables = batchVariables;
             RunRange(0, tokens.Count);
         }
 
-        /// <summary>Calls a stored procedure; arguments are named, or positional where the name is null. Gives back its parameters' final values.</summary>
-        public List<KeyValuePair<string, object>> CallProcedure(string name, List<string> names, List<object> values, out int status)
+        /// <summary>Calls a stored procedure; arguments are named, or positional where the name is null (no defaults).</summary>
+        public static TSqlRunner Call(SqlEngine engine, TdsResponse response, string name, List<string> names, List<object> values)
         {
-            string bare = name.Substring(name.LastIndexOf('.') + 1).Trim('[', ']');
-            string definition = engine.ProcedureText(bare);
+            string definition = engine.Procedure(name, null);
             if (definition == null)
             {
-                throw new StandInException(String.Format("Could not find stored procedure '{0}'.", name));
+                throw new Exception(String.Format("Could not find stored procedure '{0}'.", name));
             }
-            TSqlRunner body = new TSqlRunner(engine, session, response);
-            body.sql = definition;
-            body.tokens = TSqlToken.Split(definition);
-            body.variables = NewVariables();
-            int nameStart = 0;
-            while (body.Word(nameStart) != "PROC" && body.Word(nameStart) != "PROCEDURE")
-            {
-                nameStart++;
-            }
-            int from = body.NameEnd(nameStart + 1);
-            int bodyStart = body.Find(from, body.tokens.Count, "AS");
-            int to = bodyStart;
-            if (body.Text(from) == "(" && body.Text(to - 1) == ")")
-            {
-                from++;
-                to--;
-            }
-            List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
-            foreach (int[] item in body.Split(from, to))
+            TSqlRunner body = new TSqlRunner(engine, response, definition);
+            int bodyStart = body.Find(3, body.tokens.Count, "AS");
+            foreach (int[] item in body.Split(3, bodyStart))
             {
                 string parameter = body.tokens[item[0]].Text;
-                int index = names.FindIndex(delegate(string given) { return given != null && String.Equals(given, parameter, StringComparison.OrdinalIgnoreCase); });
-                index = index < 0 && parameters.Count < names.Count && names[parameters.Count] == null ? parameters.Count : index;
-                int equals = body.Find(item[0], item[1], "=");
-                if (index < 0 && equals < 0)
+                int count = body.parameters.Count;
+                int index = names.FindIndex(delegate(string given) { return String.Equals(given, parameter, StringComparison.OrdinalIgnoreCase); });
+                index = index < 0 && count < names.Count && names[count] == null ? count : index;
+                if (index < 0)
                 {
-                    throw new StandInException(String.Format("Procedure or function '{0}' expects parameter '{1}', which was not supplied.", bare, parameter));
+                    throw new Exception(String.Format("Procedure or function '{0}' expects parameter '{1}', which was not supplied.", name, parameter));
                 }
-                int end = body.Word(item[1] - 1) == "OUTPUT" || body.Word(item[1] - 1) == "OUT" || body.Word(item[1] - 1) == "READONLY" ? item[1] - 1 : item[1];
-                body.variables[parameter] = index >= 0 ? values[index] : body.Evaluate(equals + 1, end);
-                parameters.Add(new KeyValuePair<string, object>(parameter, null));
+                body.Variables[parameter] = values[index];
+                body.parameters.Add(parameter);
             }
             body.RunRange(bodyStart + 1, body.tokens.Count);
-            for (int i = 0; i < parameters.Count; i++)
-            {
-                parameters[i] = new KeyValuePair<string, object>(parameters[i].Key, body.variables[parameters[i].Key]);
-            }
-            status = body.returnStatus == null ? 0 : Convert.ToInt32(body.returnStatus);
-            return parameters;
+            return body;
         }
 
-        #region Statements
+        /// <summary>The name given, else the i-th parameter's.</summary>
+        public string NameOf(string name, int i)
+        {
+            return name ?? (i < parameters.Count ? parameters[i] : String.Empty);
+        }
+
+        public object ValueOf(string name)
+        {
+            object value;
+            Variables.TryGetValue(name, out value);
+            return value;
+        }
 
         private void RunRange(int from, int to)
         {
             while (from < to && !returned)
             {
-                if (Text(from) == ";")
-                {
-                    from++;
-                    continue;
-                }
-                int end = StatementEnd(from, to);
+                int end = Text(from) == ";" ? from + 1 : StatementEnd(from, to);
                 Run(from, end);
                 from = end;
             }
@@ -124,24 +87,20 @@ namespace SqlServerStandIn
         private void Run(int p, int e)
         {
             string word = Word(p);
-            if (word == "BEGIN" && !IsTran(p + 1))
+            if (word == "BEGIN")
             {
                 RunRange(p + 1, Word(e - 1) == "END" ? e - 1 : e);
             }
             else if (word == "IF")
             {
-                int condition = ConditionEnd(p + 1, e);
+                int condition = Scan(p, e);
                 int then = StatementEnd(condition, e);
-                int otherwise = then;
-                while (Text(otherwise) == ";")
-                {
-                    otherwise++;
-                }
-                if (Condition(p + 1, condition))
+                int otherwise = ElseAt(then, e);
+                if (Equals(engine.Query(String.Format("SELECT CASE WHEN {0} THEN 1 END", Translate(p + 1, condition)), Variables).Rows[0][0], 1L))
                 {
                     RunRange(condition, then);
                 }
-                else if (otherwise < e && Word(otherwise) == "ELSE")
+                else if (otherwise > 0)
                 {
                     RunRange(otherwise + 1, e);
                 }
@@ -151,21 +110,10 @@ namespace SqlServerStandIn
                 foreach (int[] item in Split(p + 1, e))
                 {
                     int equals = Find(item[0], item[1], "=");
-                    variables[tokens[item[0]].Text] = equals < 0 ? null : Evaluate(equals + 1, item[1]);
+                    Variables[tokens[item[0]].Text] = equals < 0 ? null : Evaluate(equals + 1, item[1]);
                 }
             }
-            else if (word == "SET")
-            {
-                if (tokens[p + 1].Kind == 'v')
-                {
-                    variables[tokens[p + 1].Text] = Evaluate(p + 3, e);
-                }
-                else if (Word(p + 1) == "NOCOUNT" && session != null)
-                {
-                    session.NoCount = Word(p + 2) == "ON";
-                }
-            }
-            else if (word == "SELECT" && tokens[p + 1].Kind == 'v' && Text(p + 2) == "=")
+            else if ((word == "SELECT" || word == "SET") && tokens[p + 1].Kind == 'v' && Text(p + 2) == "=")
             {
                 SelectInto(p, e);
             }
@@ -175,196 +123,116 @@ namespace SqlServerStandIn
             }
             else if (word == "RETURN")
             {
-                returnStatus = e > p + 1 ? Evaluate(p + 1, e) : returnStatus;
+                Status = Convert.ToInt32(e > p + 1 ? Evaluate(p + 1, e) : null);
                 returned = true;
             }
-            else if ((word == "CREATE" || word == "ALTER") && IsProcedure(p + 1))
+            else if (word == "CREATE" && Word(p + 1).StartsWith("PROC"))
             {
-                engine.SaveProcedure(tokens[NameEnd(p + (Word(p + 1) == "OR" ? 4 : 2)) - 1].Text, sql.Substring(tokens[p].Start));
-            }
-            else if (word == "DROP" && IsProcedure(p + 1))
-            {
-                engine.DropProcedure(tokens[e - 1].Text);
-            }
-            else if ((word == "BEGIN" || word == "COMMIT" || word == "ROLLBACK") && session != null)
-            {
-                if (word == "BEGIN")
-                {
-                    session.BeginTransaction(response);
-                }
-                else
-                {
-                    session.EndTransaction(response, word == "COMMIT");
-                }
+                engine.Procedure(tokens[p + 2].Text, sql.Substring(tokens[p].Start));
             }
             else if (word == "BACKUP" || word == "RESTORE")
             {
                 int disk = Find(p, e, "DISK") + 2;
-                string path = Convert.ToString(Evaluate(disk, disk + 1));
-                if (word == "BACKUP")
-                {
-                    engine.Backup(path);
-                }
-                else
-                {
-                    engine.Restore(path);
-                }
+                engine.Copy(Convert.ToString(Evaluate(disk, disk + 1)), word == "RESTORE");
             }
-            else if (word != "USE" && word != "PRINT" && word != "SET" && word != "BEGIN" && word != "COMMIT" && word != "ROLLBACK" && !(word == "ALTER" && Word(p + 1) == "DATABASE"))
+            else if (word.Length > 0 && word != "SET")
             {
-                Execute(p, e);
+                QueryResult result = engine.Query(Translate(p, e), Variables);
+                if (result.Names.Length > 0)
+                {
+                    response.ResultSet(result);
+                }
+                else if (word == "INSERT" || word == "UPDATE" || word == "DELETE")
+                {
+                    response.Done(0x11, 0xC3, result.Affected);
+                }
             }
         }
 
-        private void Execute(int p, int e)
-        {
-            List<string> used = new List<string>();
-            QueryResult result = engine.Query(Translate(p, e, used), Bind(used));
-            string verb = Word(p);
-            if (result.Names.Length > 0)
-            {
-                response.ResultSet(result);
-            }
-            else if (verb == "INSERT" || verb == "UPDATE" || verb == "DELETE")
-            {
-                response.StatementDone(verb, result.Affected);
-            }
-        }
-
-        /// <summary>SELECT @a = x, @b = y [FROM ...]: the variables take the first row's values.</summary>
+        /// <summary>SET @a = x or SELECT @a = x, @b = y [FROM ...]: the variables take the first row's values.</summary>
         private void SelectInto(int p, int e)
         {
             int from = Find(p + 1, e, "FROM");
             from = from < 0 ? e : from;
-            List<string> used = new List<string>();
-            List<string> targets = new List<string>();
-            StringBuilder select = new StringBuilder("SELECT ");
-            foreach (int[] item in Split(p + 1, from))
+            List<int[]> items = Split(p + 1, from);
+            List<string> columns = new List<string>();
+            foreach (int[] item in items)
             {
-                select.Append(targets.Count == 0 ? String.Empty : ", ").Append(Translate(item[0] + 2, item[1], used));
-                targets.Add(tokens[item[0]].Text);
+                columns.Add(Translate(item[0] + 2, item[1]));
             }
-            select.Append(' ').Append(Translate(from, e, used));
-            QueryResult result = engine.Query(select.ToString(), Bind(used));
-            for (int i = 0; i < targets.Count && result.Rows.Count > 0; i++)
+            QueryResult result = engine.Query(String.Format("SELECT {0} {1}", String.Join(", ", columns), Translate(from, e)), Variables);
+            for (int i = 0; i < items.Count && result.Rows.Count > 0; i++)
             {
-                variables[targets[i]] = result.Rows[0][i];
+                Variables[tokens[items[i][0]].Text] = result.Rows[0][i];
             }
         }
 
         /// <summary>EXEC name [@p =] value [OUTPUT], ...</summary>
         private void Exec(int p, int e)
         {
-            int nameEnd = NameEnd(p + 1);
             List<string> names = new List<string>();
             List<object> values = new List<object>();
             List<string> targets = new List<string>();
-            foreach (int[] item in Split(nameEnd, e))
+            foreach (int[] item in Split(p + 2, e))
             {
                 bool named = tokens[item[0]].Kind == 'v' && Text(item[0] + 1) == "=";
-                bool output = Word(item[1] - 1) == "OUTPUT" || Word(item[1] - 1) == "OUT";
+                bool output = Word(item[1] - 1).StartsWith("OUT");
                 int a = item[0] + (named ? 2 : 0);
                 names.Add(named ? tokens[item[0]].Text : null);
                 values.Add(Evaluate(a, item[1] - (output ? 1 : 0)));
                 targets.Add(output && tokens[a].Kind == 'v' ? tokens[a].Text : null);
             }
-            int status;
-            List<KeyValuePair<string, object>> results = CallProcedure(tokens[nameEnd - 1].Text, names, values, out status);
+            TSqlRunner body = Call(engine, response, tokens[p + 1].Text, names, values);
             for (int i = 0; i < targets.Count; i++)
             {
                 if (targets[i] != null)
                 {
-                    variables[targets[i]] = names[i] != null ? Lookup(results, names[i]) : i < results.Count ? results[i].Value : null;
+                    Variables[targets[i]] = body.ValueOf(body.NameOf(names[i], i));
                 }
             }
         }
-
-        #endregion
-
-        #region Expressions and translation
 
         private object Evaluate(int from, int to)
         {
-            if (to - from == 1 && tokens[from].Kind == 'v' && !tokens[from].Text.StartsWith("@@", StringComparison.Ordinal))
+            if (to - from == 1 && tokens[from].Kind == 'v')
             {
-                object value;
-                return variables.TryGetValue(tokens[from].Text, out value) ? value : null;
+                return ValueOf(tokens[from].Text);
             }
-            List<string> used = new List<string>();
-            QueryResult result = engine.Query("SELECT " + Translate(from, to, used), Bind(used));
+            QueryResult result = engine.Query("SELECT " + Translate(from, to), Variables);
             return result.Rows.Count == 0 ? null : result.Rows[0][0];
         }
 
-        private bool Condition(int from, int to)
+        /// <summary>The tokens' text as SQLite takes it: N'..' as '..', (max) as (-1).</summary>
+        private string Translate(int from, int to)
         {
-            List<string> used = new List<string>();
-            QueryResult result = engine.Query(String.Format("SELECT CASE WHEN {0} THEN 1 ELSE 0 END", Translate(from, to, used)), Bind(used));
-            return Convert.ToInt64(result.Rows[0][0]) == 1;
-        }
-
-        private Dictionary<string, object> Bind(List<string> used)
-        {
-            Dictionary<string, object> bound = new Dictionary<string, object>();
-            foreach (string name in used)
+            if (from >= to)
             {
-                object value;
-                bound[name] = variables.TryGetValue(name, out value) ? value : null;
+                return String.Empty;
             }
-            return bound;
-        }
-
-        /// <summary>The statement as SQLite takes it: N'..' to '..', (max) to (-1), dbo. dropped, TOP n to LIMIT n, a few functions renamed.</summary>
-        private string Translate(int from, int to, List<string> used)
-        {
             StringBuilder text = new StringBuilder();
-            string limit = null;
+            int last = tokens[from].Start;
             for (int i = from; i < to; i++)
             {
                 TSqlToken token = tokens[i];
-                string word = Word(i);
-                text.Append(i > from ? sql.Substring(tokens[i - 1].End, token.Start - tokens[i - 1].End) : String.Empty);
-                if (token.Kind == 's' && token.Text[0] != '\'')
+                string replacement = token.Kind == 's' && token.Text[0] != '\'' ? token.Text.Substring(1) : Word(i) == "MAX" && Text(i - 1) == "(" && Text(i + 1) == ")" ? "-1" : null;
+                if (replacement != null)
                 {
-                    text.Append(token.Text.Substring(1));
-                }
-                else if (token.Kind == 'v')
-                {
-                    string upper = token.Text.ToUpperInvariant();
-                    text.Append(upper == "@@IDENTITY" ? "last_insert_rowid()" : upper == "@@ROWCOUNT" ? "changes()" : upper.StartsWith("@@", StringComparison.Ordinal) ? "0" : token.Text);
-                    used.Add(token.Text);
-                }
-                else if ((token.Kind == 'w' || token.Kind == 'q') && token.Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) && Text(i + 1) == ".")
-                {
-                    i++;
-                }
-                else if (word == "TOP" && (Word(i - 1) == "SELECT" || Word(i - 1) == "DISTINCT"))
-                {
-                    i += Text(i + 1) == "(" ? 3 : 1;
-                    limit = tokens[i - (Text(i) == ")" ? 1 : 0)].Text;
-                    used.Add(limit);
-                }
-                else if ((word == "GETDATE" || word == "GETUTCDATE" || word == "SCOPE_IDENTITY") && Text(i + 1) == "(" && Text(i + 2) == ")")
-                {
-                    i += 2;
-                    text.Append(word == "SCOPE_IDENTITY" ? "last_insert_rowid()" : String.Format("strftime('%Y-%m-%d %H:%M:%f','now'{0})", word == "GETDATE" ? ",'localtime'" : String.Empty));
-                }
-                else
-                {
-                    text.Append(word == "ISNULL" ? "IFNULL" : word == "LEN" ? "LENGTH" : word == "MAX" && Text(i - 1) == "(" && Text(i + 1) == ")" ? "-1" : sql.Substring(token.Start, token.End - token.Start));
+                    text.Append(sql, last, token.Start - last).Append(replacement);
+                    last = token.End;
                 }
             }
-            return limit == null ? text.ToString() : String.Format("{0} LIMIT {1}", text, limit);
+            return text.Append(sql, last, tokens[to - 1].End - last).ToString();
         }
 
-        #endregion
-
-        #region Statement boundaries
-
-        /// <summary>Where the statement starting at p ends: IF/ELSE and BEGIN...END whole, CREATE PROCEDURE to the batch end.</summary>
+        /// <summary>The end of the statement at p: IF/ELSE and BEGIN...END whole, CREATE PROCEDURE to the end.</summary>
         private int StatementEnd(int p, int end)
         {
             string first = Word(p);
-            if (first == "BEGIN" && !IsTran(p + 1))
+            if (first == "CREATE" && Word(p + 1).StartsWith("PROC"))
+            {
+                return end;
+            }
+            if (first == "BEGIN")
             {
                 int q = p + 1;
                 while (q < end && Word(q) != "END")
@@ -373,42 +241,50 @@ namespace SqlServerStandIn
                 }
                 return Math.Min(q + 1, end);
             }
-            if (first == "IF")
+            int next = Scan(p, end);
+            if (first != "IF")
             {
-                int then = StatementEnd(ConditionEnd(p + 1, end), end);
-                int next = then;
-                while (Text(next) == ";")
-                {
-                    next++;
-                }
-                return next < end && Word(next) == "ELSE" ? StatementEnd(next + 1, end) : then;
+                return next;
             }
-            if ((first == "CREATE" || first == "ALTER") && IsProcedure(p + 1))
-            {
-                return end;
-            }
+            int then = StatementEnd(next, end);
+            int otherwise = ElseAt(then, end);
+            return otherwise < 0 ? then : StatementEnd(otherwise + 1, end);
+        }
+
+        /// <summary>The end of a plain statement (or an IF's condition) at p: ;, END, ELSE or the next statement.</summary>
+        private int Scan(int p, int end)
+        {
+            string first = Word(p);
             int depth = 0;
             int cases = 0;
-            bool sawSet = false;
+            bool sawSet = first != "UPDATE";
             for (int i = p + 1; i < end; i++)
             {
-                string text = Text(i);
                 string word = Word(i);
-                depth += text == "(" ? 1 : text == ")" ? -1 : 0;
-                if (depth > 0 || (text == ";" && depth == 0))
+                depth += Nesting(i);
+                if (Text(i) == ";")
                 {
-                    if (text == ";")
-                    {
-                        return i;
-                    }
+                    return i;
+                }
+                if (depth > 0)
+                {
                     continue;
                 }
-                cases += word == "CASE" ? 1 : 0;
-                if ((word == "END" || word == "ELSE") && cases > 0)
+                if (word == "CASE")
+                {
+                    cases++;
+                }
+                else if (cases > 0 && (word == "END" || word == "ELSE"))
                 {
                     cases -= word == "END" ? 1 : 0;
                 }
-                else if (word == "END" || word == "ELSE" || StartsStatement(word, first, Word(i - 1), ref sawSet))
+                else if (word == "SET" && !sawSet)
+                {
+                    sawSet = true;
+                }
+                else if (word == "END" || word == "ELSE" || (StatementWords.Contains(" " + word + " ")
+                    && (word != "SELECT" || (first != "INSERT" && first != "CREATE" && Word(i - 1) != "UNION" && Word(i - 1) != "ALL"))
+                    && ((word != "IF" && word != "DROP" && word != "ALTER") || (first != "DROP" && first != "CREATE" && first != "ALTER"))))
                 {
                     return i;
                 }
@@ -416,45 +292,15 @@ namespace SqlServerStandIn
             return end;
         }
 
-        private int ConditionEnd(int p, int end)
+        /// <summary>The ELSE after the statement ending at i, or -1.</summary>
+        private int ElseAt(int i, int end)
         {
-            int depth = 0;
-            for (int i = p; i < end; i++)
+            while (Text(i) == ";")
             {
-                depth += Text(i) == "(" ? 1 : Text(i) == ")" ? -1 : 0;
-                if (depth == 0 && Word(i).Length > 0 && StatementWords.Contains(" " + Word(i) + " "))
-                {
-                    return i;
-                }
+                i++;
             }
-            return end;
+            return i < end && Word(i) == "ELSE" ? i : -1;
         }
-
-        private static bool StartsStatement(string word, string first, string previous, ref bool sawSet)
-        {
-            if (word.Length == 0 || !StatementWords.Contains(" " + word + " "))
-            {
-                return false;
-            }
-            if (word == "SELECT")
-            {
-                return first != "INSERT" && first != "CREATE" && first != "ALTER" && first != "WITH" && previous != "UNION" && previous != "ALL" && previous != "EXCEPT" && previous != "INTERSECT";
-            }
-            if (word == "SET" && first == "UPDATE" && !sawSet)
-            {
-                sawSet = true;
-                return false;
-            }
-            if (word == "IF" || word == "DROP" || word == "ALTER")
-            {
-                return first != "DROP" && first != "CREATE" && first != "ALTER";
-            }
-            return previous != "ON";
-        }
-
-        #endregion
-
-        #region Token helpers
 
         private string Word(int i)
         {
@@ -466,43 +312,26 @@ namespace SqlServerStandIn
             return i >= 0 && i < tokens.Count ? tokens[i].Text : String.Empty;
         }
 
-        private bool IsTran(int i)
+        private int Nesting(int i)
         {
-            return Word(i) == "TRAN" || Word(i) == "TRANSACTION";
+            return Text(i) == "(" ? 1 : Text(i) == ")" ? -1 : 0;
         }
 
-        private bool IsProcedure(int i)
-        {
-            int at = Word(i) == "OR" ? i + 2 : i;
-            return Word(at) == "PROC" || Word(at) == "PROCEDURE";
-        }
-
-        /// <summary>The index after a possibly qualified name (schema.name) starting at i.</summary>
-        private int NameEnd(int i)
-        {
-            while (Text(i + 1) == "." && i + 2 < tokens.Count)
-            {
-                i += 2;
-            }
-            return i + 1;
-        }
-
-        /// <summary>The first token outside parentheses with this text, or -1.</summary>
         private int Find(int from, int to, string text)
         {
             int depth = 0;
             for (int i = from; i < to; i++)
             {
-                if (depth == 0 && tokens[i].Kind != 's' && tokens[i].Kind != 'q' && String.Equals(tokens[i].Text, text, StringComparison.OrdinalIgnoreCase))
+                if (depth == 0 && (Word(i) == text || (tokens[i].Kind == 'p' && Text(i) == text)))
                 {
                     return i;
                 }
-                depth += Text(i) == "(" ? 1 : Text(i) == ")" ? -1 : 0;
+                depth += Nesting(i);
             }
             return -1;
         }
 
-        /// <summary>The comma-separated items outside parentheses, as [start, end) pairs.</summary>
+        /// <summary>The comma-separated items outside parentheses as [start, end).</summary>
         private List<int[]> Split(int from, int to)
         {
             List<int[]> items = new List<int[]>();
@@ -515,14 +344,39 @@ namespace SqlServerStandIn
                     items.Add(new int[] { start, i });
                     start = i + 1;
                 }
-                else
-                {
-                    depth += Text(i) == "(" ? 1 : Text(i) == ")" ? -1 : 0;
-                }
+                depth += Nesting(i);
             }
             return items;
         }
 
-        #endregion
+        private void Tokenize()
+        {
+            foreach (Match match in TokenPattern.Matches(sql))
+            {
+                foreach (string kind in new string[] { "s", "q", "v", "w", "p" })
+                {
+                    if (match.Groups[kind].Success)
+                    {
+                        tokens.Add(new TSqlToken(match, kind));
+                    }
+                }
+            }
+        }
+    }
+
+    internal sealed class TSqlToken
+    {
+        public readonly char Kind;
+        public readonly string Text;
+        public readonly int Start;
+        public readonly int End;
+
+        public TSqlToken(Match match, string kind)
+        {
+            Kind = kind[0];
+            Text = match.Groups[kind].Value;
+            Start = match.Index;
+            End = match.Index + match.Length;
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft SQL Server: TDS TYPE_INFO and the values of the types the stand-in handles.
+// Stand-in for Microsoft SQL Server: TDS TYPE_INFO and values of int/bigint, bit, float, decimal, datetime, uniqueidentifier, nvarchar, varbinary.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -7,13 +7,11 @@ using System.Text;
 
 namespace SqlServerStandIn
 {
-    /// <summary>A TDS TYPE_INFO: int/bigint, bit, float, decimal, datetime, uniqueidentifier, (n)(var)char, (var)binary.</summary>
     internal sealed class TdsType
     {
         private const byte Guid = 0x24, IntN = 0x26, DecimalN = 0x6A, NumericN = 0x6C, BitN = 0x68, FltN = 0x6D, DateTimeN = 0x6F,
-            VarBinary = 0xA5, VarChar = 0xA7, Binary = 0xAD, Char = 0xAF, NVarChar = 0xE7, NChar = 0xEF;
+            VarBinary = 0xA5, NVarChar = 0xE7;
         internal static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-        private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         private static readonly DateTime Day1900 = new DateTime(1900, 1, 1);
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
         private readonly byte type;
@@ -29,13 +27,6 @@ namespace SqlServerStandIn
             this.scale = scale;
         }
 
-        private bool IsText
-        {
-            get { return type == VarChar || type == Char || type == NVarChar || type == NChar; }
-        }
-
-        #region Reading
-
         public static TdsType Read(BinaryReader reader)
         {
             byte code = reader.ReadByte();
@@ -45,19 +36,18 @@ namespace SqlServerStandIn
                     return new TdsType(code, reader.ReadByte(), 0, 0);
                 case DecimalN: case NumericN:
                     return new TdsType(code, reader.ReadByte(), reader.ReadByte(), reader.ReadByte());
-                case VarBinary: case Binary: case VarChar: case Char: case NVarChar: case NChar:
+                case VarBinary: case NVarChar:
                     TdsType result = new TdsType(code, reader.ReadUInt16(), 0, 0);
-                    reader.ReadBytes(result.IsText ? 5 : 0);
+                    reader.ReadBytes(code == NVarChar ? 5 : 0);
                     return result;
-                default:
-                    throw new StandInException(String.Format("The SQL Server stand-in does not handle TDS type 0x{0:X2}.", code));
             }
+            throw new Exception(String.Format("The SQL Server stand-in does not handle TDS type 0x{0:X2}.", code));
         }
 
         public object ReadValue(BinaryReader reader)
         {
             byte[] b;
-            if (type >= 0xA0 && length == 0xFFFF)
+            if (length == 0xFFFF)
             {
                 if (reader.ReadUInt64() == UInt64.MaxValue)
                 {
@@ -72,7 +62,7 @@ namespace SqlServerStandIn
             }
             else
             {
-                int size = type >= 0xA0 ? reader.ReadUInt16() : reader.ReadByte();
+                int size = type > 0xA0 ? reader.ReadUInt16() : reader.ReadByte();
                 if (size == 0xFFFF || (size == 0 && type < 0xA0))
                 {
                     return null;
@@ -81,199 +71,135 @@ namespace SqlServerStandIn
             }
             switch (type)
             {
-                case NVarChar: case NChar:
+                case NVarChar:
                     return Encoding.Unicode.GetString(b);
-                case VarChar: case Char:
-                    return Latin1.GetString(b);
+                case VarBinary:
+                    return b;
                 case Guid:
                     return new Guid(b);
                 case BitN:
                     return b[0] != 0;
                 case IntN:
-                    return b.Length == 1 ? b[0] : b.Length == 2 ? BitConverter.ToInt16(b, 0) : b.Length == 4 ? BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
+                    return b.Length == 4 ? BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
                 case FltN:
-                    return b.Length == 4 ? BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0);
-                case DecimalN: case NumericN:
-                    return new decimal(BitConverter.ToInt32(b, 1), b.Length > 5 ? BitConverter.ToInt32(b, 5) : 0, b.Length > 9 ? BitConverter.ToInt32(b, 9) : 0, b[0] == 0, scale);
+                    return BitConverter.ToDouble(b, 0);
                 case DateTimeN:
                     return Day1900.AddDays(BitConverter.ToInt32(b, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * (TimeSpan.TicksPerSecond / 300.0)));
-                default:
-                    return b;
             }
+            return new decimal(BitConverter.ToInt32(b, 1), b.Length > 5 ? BitConverter.ToInt32(b, 5) : 0, b.Length > 9 ? BitConverter.ToInt32(b, 9) : 0, b[0] == 0, scale);
         }
 
-        #endregion
-
-        #region Writing
-
+        /// <summary>User type 0, flags nullable, TYPE_INFO.</summary>
         public void WriteInfo(BinaryWriter writer)
         {
-            writer.Write(type);
-            if (type >= 0xA0)
+            writer.Write(new byte[] { 0, 0, 0, 0, 1, 0, type });
+            if (type > 0xA0)
             {
                 writer.Write((ushort)length);
-                writer.Write(IsText ? Collation : new byte[0]);
-                return;
+                writer.Write(type == NVarChar ? Collation : new byte[0]);
             }
-            writer.Write((byte)length);
-            if (type == DecimalN || type == NumericN)
+            else
             {
-                writer.Write(precision);
-                writer.Write(scale);
+                writer.Write(precision > 0 ? new byte[] { (byte)length, precision, scale } : new byte[] { (byte)length });
             }
         }
 
         public void WriteValue(BinaryWriter writer, object value)
         {
             byte[] data = value == null || value is DBNull ? null : Encode(value);
-            if (type >= 0xA0 && length == 0xFFFF)
+            if (data != null && length < 0xFFFF && data.Length > length)
+            {
+                Array.Resize(ref data, length);
+            }
+            if (length == 0xFFFF)
             {
                 writer.Write(data == null ? UInt64.MaxValue : (ulong)data.Length);
-                if (data != null && data.Length > 0)
-                {
-                    writer.Write((uint)data.Length);
-                    writer.Write(data);
-                }
                 if (data != null)
                 {
-                    writer.Write(0u);
+                    writer.Write(data.Length);
+                    writer.Write(data);
+                    writer.Write(new byte[data.Length > 0 ? 4 : 0]);
                 }
+                return;
             }
-            else if (type >= 0xA0)
+            if (type > 0xA0)
             {
-                int size = data == null ? 0xFFFF : Math.Min(data.Length, length);
-                writer.Write((ushort)size);
-                writer.Write(data ?? new byte[0], 0, data == null ? 0 : size);
+                writer.Write((ushort)(data == null ? 0xFFFF : data.Length));
             }
             else
             {
                 writer.Write((byte)(data == null ? 0 : data.Length));
-                writer.Write(data ?? new byte[0]);
             }
+            writer.Write(data ?? new byte[0]);
         }
 
         private byte[] Encode(object value)
         {
             switch (type)
             {
-                case NVarChar: case NChar:
+                case NVarChar:
                     return Encoding.Unicode.GetBytes(ToText(value));
-                case VarChar: case Char:
-                    return Latin1.GetBytes(ToText(value));
-                case VarBinary: case Binary:
-                    return value is byte[] ? (byte[])value : value is Guid ? ((Guid)value).ToByteArray() : Encoding.UTF8.GetBytes(ToText(value));
+                case VarBinary:
+                    return value as byte[] ?? Encoding.UTF8.GetBytes(ToText(value));
                 case Guid:
-                    return (value is Guid ? (Guid)value : value is byte[] ? new Guid((byte[])value) : new Guid(ToText(value))).ToByteArray();
+                    return (value is Guid ? (Guid)value : new Guid(ToText(value))).ToByteArray();
                 case BitN:
-                    return new byte[] { (byte)(ToDecimal(value) != 0 ? 1 : 0) };
+                    return new byte[] { (byte)(Convert.ToDecimal(value, Invariant) != 0 ? 1 : 0) };
                 case IntN:
-                    byte[] whole = BitConverter.GetBytes((long)Math.Round(ToDecimal(value)));
-                    Array.Resize(ref whole, length);
-                    return whole;
+                    return BitConverter.GetBytes((long)Math.Round(Convert.ToDecimal(value, Invariant)));
                 case FltN:
-                    double real = value is double || value is float ? Convert.ToDouble(value, Invariant) : (double)ToDecimal(value);
-                    return length == 4 ? BitConverter.GetBytes((float)real) : BitConverter.GetBytes(real);
+                    return BitConverter.GetBytes(Convert.ToDouble(value, Invariant));
                 case DateTimeN:
                     DateTime moment = value is DateTime ? (DateTime)value : DateTime.Parse(ToText(value), Invariant);
                     long ticks = (long)Math.Round(moment.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond);
                     int day = (moment.Date - Day1900).Days + (ticks >= 300L * 86400 ? 1 : 0);
-                    byte[] stamp = new byte[8];
-                    BitConverter.GetBytes(day).CopyTo(stamp, 0);
-                    BitConverter.GetBytes((uint)(ticks % (300L * 86400))).CopyTo(stamp, 4);
-                    return stamp;
-                default:
-                    decimal number = Math.Round(ToDecimal(value), scale);
-                    decimal magnitude = Math.Abs(number);
-                    for (int i = 0; i < scale; i++)
-                    {
-                        magnitude *= 10;
-                    }
-                    int[] bits = decimal.GetBits(decimal.Truncate(magnitude));
-                    byte[] result = new byte[17];
-                    result[0] = (byte)(number < 0 ? 0 : 1);
-                    for (int i = 0; i < 3; i++)
-                    {
-                        BitConverter.GetBytes(bits[i]).CopyTo(result, 1 + 4 * i);
-                    }
-                    return result;
+                    return BitConverter.GetBytes(((ticks % (300L * 86400)) << 32) | (uint)day);
             }
+            decimal number = Math.Round(Convert.ToDecimal(value, Invariant), scale);
+            byte[] result = new byte[17];
+            result[0] = (byte)(number < 0 ? 0 : 1);
+            Buffer.BlockCopy(decimal.GetBits(decimal.Truncate(Math.Abs(number) * (decimal)Math.Pow(10, scale))), 0, result, 1, 12);
+            return result;
         }
 
-        private static string ToText(object value)
+        /// <summary>Text as SQLite keeps it: datetime in ISO form.</summary>
+        internal static string ToText(object value)
         {
-            if (value is DateTime)
-            {
-                return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff", Invariant);
-            }
-            if (value is bool)
-            {
-                return (bool)value ? "1" : "0";
-            }
-            return value is byte[] ? Encoding.UTF8.GetString((byte[])value) : Convert.ToString(value, Invariant);
+            return value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff", Invariant) : Convert.ToString(value, Invariant);
         }
-
-        private static decimal ToDecimal(object value)
-        {
-            if (value is bool)
-            {
-                return (bool)value ? 1 : 0;
-            }
-            string text = value is string ? ((string)value).Trim() : null;
-            if (text == null)
-            {
-                return Convert.ToDecimal(value, Invariant);
-            }
-            return text.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : text.Equals("false", StringComparison.OrdinalIgnoreCase) ? 0 : decimal.Parse(text, NumberStyles.Float, Invariant);
-        }
-
-        #endregion
 
         /// <summary>The TDS type of a result column: from the declared SQLite column type, else from the values.</summary>
         public static TdsType ForColumn(string declared, List<object[]> rows, int column)
         {
             string name = (declared ?? String.Empty).ToUpperInvariant();
-            bool inferred = name.Length == 0;
-            int longest = 0;
             foreach (object[] row in rows)
             {
                 object value = row[column];
-                longest = Math.Max(longest, value is string ? ((string)value).Length : value is byte[] ? ((byte[])value).Length : 0);
-                if (name.Length == 0 && value != null)
+                if (value != null && (name.Length == 0 || name == "INT"))
                 {
-                    name = value is string ? "NVARCHAR" : value is byte[] ? "VARBINARY" : value is double ? "FLOAT" : value is decimal ? "DECIMAL(38,10)"
-                        : value is DateTime ? "DATETIME" : value is Guid ? "UNIQUEIDENTIFIER" : value is bool ? "BIT" : "INT";
-                }
-                if (name == "INT" && (value is long) && ((long)value > Int32.MaxValue || (long)value < Int32.MinValue) && inferred)
-                {
-                    name = "BIGINT";
+                    name = value is string ? "NVARCHAR" : value is byte[] ? "BINARY" : value is double ? "FLOAT"
+                        : value is long && ((long)value > Int32.MaxValue || (long)value < Int32.MinValue) ? "BIGINT" : "INT";
                 }
             }
-            int open = name.IndexOf('(');
-            string arguments = open < 0 ? String.Empty : name.Substring(open + 1).TrimEnd(')', ' ');
-            name = open < 0 ? name.Trim() : name.Substring(0, open).Trim();
-            bool max = arguments == "MAX" || arguments == "-1" || name.Contains("TEXT") || name == "XML" || name == "IMAGE" || name == "BLOB";
-            if (name.Contains("BINARY") || name == "IMAGE" || name == "BLOB")
+            if (name == "BIT" || name == "UNIQUEIDENTIFIER")
             {
-                return new TdsType(VarBinary, max || longest > 8000 ? 0xFFFF : 8000, 0, 0);
+                return name == "BIT" ? new TdsType(BitN, 1, 0, 0) : new TdsType(Guid, 16, 0, 0);
             }
-            if (name == "UNIQUEIDENTIFIER" || name == "BIT" || name == "BOOLEAN")
+            if (name.Contains("INT"))
             {
-                return new TdsType(name == "UNIQUEIDENTIFIER" ? Guid : BitN, name == "UNIQUEIDENTIFIER" ? 16 : 1, 0, 0);
+                return new TdsType(IntN, name == "BIGINT" || name == "INTEGER" ? 8 : 4, 0, 0);
             }
-            if (name.Contains("INT") && !name.Contains("POINT"))
+            if (name.StartsWith("DEC") || name.StartsWith("NUMERIC"))
             {
-                return new TdsType(IntN, name == "TINYINT" ? 1 : name == "SMALLINT" ? 2 : name == "BIGINT" || name == "INTEGER" ? 8 : 4, 0, 0);
+                int open = name.IndexOf('(');
+                string[] parts = (open < 0 ? "18" : name.Substring(open + 1).TrimEnd(')')).Split(',');
+                return new TdsType(DecimalN, 17, Byte.Parse(parts[0]), parts.Length < 2 ? (byte)0 : Byte.Parse(parts[1]));
             }
-            if (name.Contains("DEC") || name.Contains("NUMERIC") || name.Contains("MONEY"))
+            if (name.Contains("FLOAT") || name.Contains("DATE"))
             {
-                string[] parts = (name.Contains("MONEY") ? "19,4" : arguments.Length == 0 ? "18" : arguments).Split(',');
-                return new TdsType(DecimalN, 17, Byte.Parse(parts[0].Trim(), Invariant), parts.Length < 2 ? (byte)0 : Byte.Parse(parts[1].Trim(), Invariant));
+                return new TdsType(name.Contains("DATE") ? DateTimeN : FltN, 8, 0, 0);
             }
-            if (name.Contains("FLOAT") || name.Contains("REAL") || name.Contains("DOUBLE") || name.Contains("DATE") || name.Contains("TIME"))
-            {
-                return new TdsType(name.Contains("DATE") || name.Contains("TIME") ? DateTimeN : FltN, 8, 0, 0);
-            }
-            return new TdsType(NVarChar, max || longest > 4000 ? 0xFFFF : 8000, 0, 0);
+            return new TdsType(name.Contains("BINARY") ? VarBinary : NVarChar, 0xFFFF, 0, 0);
         }
     }
 }
