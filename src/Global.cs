@@ -77,7 +77,7 @@ namespace Torretra.MWS.Server.Core
             m_COSInstalled = SystemInfo.CurrentInfo.CosInstalled; 
 
             // Without a database connection the server cannot run, so construction fails and
-            // m_Instance keeps the half-built object set inside InitializeManagers.
+            // InitializeInstance drops the half-built object set inside InitializeManagers.
             if (!LocalConnect())
             {
                 throw new Exception("Unable to establish DB connection!");
@@ -90,6 +90,7 @@ namespace Torretra.MWS.Server.Core
             LoadDEConfigurationIntoDatabase();
 
             InitExecutionStorage();
+            LoadActivity();
 
             Log.LogMsg(this, "Server global object successfully initialized...");
         }
@@ -178,7 +179,15 @@ namespace Torretra.MWS.Server.Core
                     // The constructor calls back into GetInstance through InitializeManagers and
                     // LoadAppSettingsIntoDatabase; the lock is re-entrant on the same thread and
                     // m_Instance is already set by then, so no second Global is built.
-                    m_Instance = new Global();
+                    try
+                    {
+                        m_Instance = new Global();
+                    }
+                    catch
+                    {
+                        m_Instance = null;
+                        throw;
+                    }
                 }
 
                 // isInitialized is set only after the constructor has returned, so it stays false
@@ -744,9 +753,8 @@ namespace Torretra.MWS.Server.Core
             try
             {
                 DataTable uTable = m_DocActivity.DataSet.Tables["USER"];
-                // User names are placed directly inside quotes in the filter, so a name that
-                // contains a quote breaks the expression and the catch returns null.
-                DataRow[] uRows = uTable.Select(string.Format("UserName='{0}'", usr.UserName), "", DataViewRowState.CurrentRows);
+                string userName = usr.UserName.Replace("'", "''");
+                DataRow[] uRows = uTable.Select(string.Format("UserName='{0}'", userName), "", DataViewRowState.CurrentRows);
                 DataRow uRow = null;
                 if (uRows.Length == 0)
                 {
@@ -755,16 +763,21 @@ namespace Torretra.MWS.Server.Core
                     uRow = uTable.Rows.Add(new object[uTable.Columns.Count]);
                     uRow["UserName"] = usr.UserName;
                 }
+                else
+                {
+                    uRow = uRows[0];
+                }
 
                 // Sessions are identified by the hash code of the session object, so the same
                 // object always maps to the same row.
-                string sqlStmt = string.Format("Parent.UserName='{0}' AND ID={1}", usr.UserName, usr.GetHashCode());
+                string sqlStmt = string.Format("Parent.UserName='{0}' AND ID={1}", userName, usr.GetHashCode());
                 DataView dv = new DataView(m_DocActivity.DataSet.Tables["SESSION"], sqlStmt, string.Empty, DataViewRowState.CurrentRows);
                 DataRow sessRow = null;
                 if (dv.Count == 0)
                 {
                     sessRow = dv.Table.Rows.Add(new object[dv.Table.Columns.Count]);
                     sessRow["ID"] = usr.GetHashCode();
+                    sessRow.SetParentRow(uRow);
                 }
                 else
                 {
@@ -963,16 +976,13 @@ namespace Torretra.MWS.Server.Core
                 {
                     SqlParameter result = new SqlParameter("result", SqlDbType.BigInt);
                     result.Direction = ParameterDirection.Output;
-                    // Both output parameters are named "result"; nResult is read from nErr and the
-                    // count from result.
-                    SqlParameter nErr = new SqlParameter("result", SqlDbType.BigInt);
+                    // nResult is read from nErr and the count from result.
+                    SqlParameter nErr = new SqlParameter("nErr", SqlDbType.BigInt);
                     nErr.Direction = ParameterDirection.Output;
                     GlobalScalarSet.DataManager.ExecuteSP("sp_GetItemCount", new SqlParameter("artno", artno),
                                                           new SqlParameter("recount", toMinimal ? 1 : 0), nErr, result);
-                    nResult = (int) nErr.Value;
-                    // The output value is cast to decimal, so a value of any other type throws and
-                    // the method returns 1 with a count of 0.
-                    nCount = decimal.ToDouble((decimal) result.Value);
+                    nResult = Convert.ToInt32(nErr.Value);
+                    nCount = Convert.ToDouble(result.Value);
                 }
                 catch
                 {
@@ -1181,6 +1191,7 @@ namespace Torretra.MWS.Server.Core
             // Services are unloaded before the execution storage is cancelled.
             ServiceManager.Services.UnloadAllServices();
             storage.CancelAll(true);
+            WriteActivity();
             Log.LogMsg(this, "Server global object disposed...");
         }
 

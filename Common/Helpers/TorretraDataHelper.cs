@@ -26,9 +26,22 @@ namespace Torretra.MWS.Common.Helpers
             return GlobalScalarSet.DataManager.ExecuteSP("sp_GetPosComputers").Tables[0];
         }
 
+        /// <summary>
+        /// The last shift, ticket and fiscal-memory numbers of a POS: 0 when found, 1 when it has no
+        /// tickets.
+        /// </summary>
         public int GetLastTicketsData(int posNumber, out int lastShiftNo, out int lastTicketNo, out int lastMfNo)
         {
-            throw new NotImplementedException();
+            DataTable tickets = GlobalScalarSet.DataManager.ExecuteSP("sp_GetLastTicketsData", new SqlParameter("@PosNumber", posNumber)).Tables[0];
+            lastShiftNo = lastTicketNo = lastMfNo = 0;
+            if (tickets.Rows.Count == 0)
+            {
+                return 1;
+            }
+            lastShiftNo = Convert.ToInt32(tickets.Rows[0]["ShiftNo"]);
+            lastTicketNo = Convert.ToInt32(tickets.Rows[0]["TicketNo"]);
+            lastMfNo = Convert.ToInt32(tickets.Rows[0]["MfNo"]);
+            return 0;
         }
     }
 }
