@@ -75,7 +75,7 @@ namespace Torretra.MWS.Server.Core
 						{
 							IAppServerGlobal mainServer = StandartAppServer;
 							IAppServerProxyFactory factory = mainServer.AppServerProxyFactory;
-							retVal = factory.GetAppServerProxyFromType(serverType);
+							retVal = factory.GetAppServerProxyFromType(AppServerType.Server);
 							retry = !mainServer.IsConnected;
 						}
 						catch	(Exception)
