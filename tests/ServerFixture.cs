@@ -219,6 +219,11 @@ namespace Torretra.MWS.Tests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             published.WaitOne(120000);
+            if (process.HasExited)
+            {
+                // Without a timeout, WaitForExit also waits for both streams' readers to reach their end.
+                process.WaitForExit();
+            }
         }
 
         public int Port
