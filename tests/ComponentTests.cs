@@ -1,7 +1,6 @@
 namespace Torretra.MWS.Tests
 {
     using System;
-    using System.Collections.Generic;
     using System.Reflection;
     using Torretra.MWS.Common.Interfaces;
     using Torretra.MWS.Server.Core;
@@ -90,25 +89,24 @@ namespace Torretra.MWS.Tests
             using (ServerProcess exchanger = fixture.StartServer("-Configuration_DE", "port_NR_NCC_DE=" + main))
             using (ServerProcess lost = fixture.StartServer("port_NC=" + other, "AppServersConnectionExceptionsMaxCount=1"))
             {
-                Assert.Equal(42, RunChain(here.Remote, AppServerType.Client));
-                Assert.Equal(42, RunChain(here.Remote, AppServerType.AutomationManager));
-                Assert.Equal(42, RunChain(exchanger.Remote, AppServerType.AutomationManager));
+                Guid mainServer = fixture.Remote.ServerIdentifier;
+                Assert.Equal(mainServer, RunChain(here.Remote, AppServerType.Client));
+                Assert.Equal(here.Remote.ServerIdentifier, RunChain(here.Remote, AppServerType.AutomationManager));
+                Assert.Equal(mainServer, RunChain(exchanger.Remote, AppServerType.AutomationManager));
                 Assert.ThrowsAny<Exception>(delegate() { RunChain(lost.Remote, AppServerType.Client); });
             }
         }
 
+        /// <summary>
+        /// Runs Global.GetInstance().ServerIdentifier through the proxy: the identifier of the server that ran it.
+        /// </summary>
         private static object RunChain(IAppServerGlobal global, AppServerType type)
         {
-            Dictionary<string, Dictionary<string, int>> source = new Dictionary<string, Dictionary<string, int>>();
-            source["a"] = new Dictionary<string, int>();
-            source["a"]["x"] = 42;
             IAppServerProxy proxy = global.AppServerProxyFactory.GetAppServerProxyFromType(type);
-            IAppServerComponent root = proxy.GetAppServerComponent(null, source.GetType().AssemblyQualifiedName, createFlags, source);
-            IAppServerComponent child = root.GetAppServerComponent("Item", null, 0, "a");
-            object[] arguments = new object[] { "x", null };
+            IAppServerComponent root = proxy.GetAppServerComponent("GetInstance", typeof(Global).AssemblyQualifiedName, (int)(BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod));
+            object[] arguments = new object[0];
             object[] executionData;
-            Assert.Equal(true, child.ComponentExecutor.ExecuteCommand("TryGetValue", 0, ref arguments, out executionData));
-            return arguments[1];
+            return root.ComponentExecutor.ExecuteCommand("ServerIdentifier", 0, ref arguments, out executionData);
         }
     }
 }

@@ -9,9 +9,9 @@ namespace Torretra.MWS.Common.Interfaces
         Client,
         Server,
         AutomationManager,
-        Compact = Client,
         Retail,
         CompactController,
+        Compact = Client,
         DataExchanger = AutomationManager
     }
 
