@@ -12,7 +12,7 @@ namespace Torretra.MWS.Server.Data
     /// The server's database access: its own connection (setting Connection_MWS), shared by all
     /// callers under a lock, and short connections to the other Connection_X settings.
     /// </summary>
-    public class DataManager : IAppServerObject, IDataManager
+    public class DataManager : RemoteObject, IAppServerObject, IDataManager
     {
         private IAppServerGlobal appServerGlobal;
         private SqlConnection sqlConGlobal;

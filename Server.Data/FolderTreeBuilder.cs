@@ -6,12 +6,13 @@ namespace Torretra.MWS.Server.Data
     using System.Data.SqlClient;
     using Torretra.MWS.Common.Data;
     using Torretra.MWS.Common.Interfaces;
+    using Torretra.MWS.Server.Common;
 
     /// <summary>
     /// Builds the folder tree from the procedure sp_GetFolders, which keeps the folders of a
     /// language that the user's rights and the server location allow.
     /// </summary>
-    public class FolderTreeBuilder : IFolderTreeBuilder
+    public class FolderTreeBuilder : RemoteObject, IFolderTreeBuilder
     {
         private readonly DataManager dataManager;
 

@@ -5,11 +5,12 @@ namespace Torretra.MWS.Server.RelationalModel
     using System.Collections.Specialized;
     using System.Xml;
     using Torretra.MWS.Common.RelationalModel.Interfaces;
+    using Torretra.MWS.Server.Common;
 
     /// <summary>
     /// Keeps the relational models read from RelationalModels.xml; Global calls it by reflection.
     /// </summary>
-    public class ModelManagerServer
+    public class ModelManagerServer : RemoteObject
     {
         private readonly OrderedDictionary m_Models = new OrderedDictionary();
         private Guid m_DefaultID = Guid.Empty;

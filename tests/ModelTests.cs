@@ -45,6 +45,7 @@ namespace Torretra.MWS.Tests
             Assert.Equal(2, info.Count);
             Assert.True(GetIds(info).Contains(Wholesale));
             Assert.Equal(Wholesale, models.ChangeModel(Wholesale).ID);
+            Assert.NotNull(fixture.Remote.ModelManager);
         }
 
         [Fact]

@@ -39,6 +39,7 @@ namespace Torretra.MWS.Tests
                 computers = (DataTable)stock.GetPosComputers();
             }
             Assert.Equal("POS-2", computers.Rows[1]["ComputerName"]);
+            Assert.Equal(2, Convert.ToInt32(fixture.Remote.DataManagerObject.GetScalarValueForConnection("SELECT COUNT(*) FROM PosComputers", "Connection_MWS")));
         }
 
         [Fact]
