@@ -5,11 +5,12 @@ namespace Torretra.MWS.Server.Data
     using System.Data.SqlClient;
     using System.Text;
     using Torretra.Helpers.Data.Interfaces;
+    using Torretra.MWS.Server.Common;
 
     /// <summary>
     /// Calls one stored procedure: SqlParameter arguments go by name, other values by position.
     /// </summary>
-    public class ProcedureBasedDataService : IDataService
+    public class ProcedureBasedDataService : RemoteObject, IDataService
     {
         private readonly DataManager dataManager;
         private readonly string procedureName;

@@ -40,6 +40,8 @@ namespace Torretra.MWS.Tests
             }
             Assert.Equal("POS-2", computers.Rows[1]["ComputerName"]);
             Assert.Equal(2, Convert.ToInt32(fixture.Remote.DataManagerObject.GetScalarValueForConnection("SELECT COUNT(*) FROM PosComputers", "Connection_MWS")));
+            DataSet viaService = (DataSet)fixture.Remote.DataManagerObject.GetDataService("Torretra.MWS.Server.Data", "Torretra.MWS.Server.Data.ProcedureBasedDataService", "sp_GetPosComputers").GetData();
+            Assert.Equal(2, viaService.Tables[0].Rows.Count);
         }
 
         [Fact]
