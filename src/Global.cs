@@ -150,7 +150,7 @@ namespace Torretra.MWS.Server.Core
         }
 
         private static object m_syncRoot = new object();
-        private static bool isInitialized = false;
+        private static volatile bool isInitialized = false;
 
         /// <summary>
         /// Определяет был ли создан глобальный объект сервера
@@ -164,7 +164,9 @@ namespace Torretra.MWS.Server.Core
         private static volatile IAppServerGlobal m_Instance = null;
         public static IAppServerGlobal GetInstance()
         {
-            if (m_Instance == null)
+            // m_Instance is set inside InitializeManagers before construction ends, so other threads
+            // wait on the lock until isInitialized is set.
+            if (!isInitialized)
               InitializeInstance();
            
             return m_Instance;
@@ -188,11 +190,11 @@ namespace Torretra.MWS.Server.Core
                         m_Instance = null;
                         throw;
                     }
-                }
 
-                // isInitialized is set only after the constructor has returned, so it stays false
-                // while managers are still loading even though m_Instance is already non-null.
-                isInitialized = true;
+                    // isInitialized is set only after the constructor has returned, so it stays false
+                    // while managers are still loading even though m_Instance is already non-null.
+                    isInitialized = true;
+                }
             }
         }
 
@@ -557,13 +559,16 @@ namespace Torretra.MWS.Server.Core
         public void SendEventToClient(int userId, object sender, EventArgs data)
         {
             //основная отправка событий с сервера
-            foreach (DictionaryEntry entry in m_SessionManager.UserSessions)
+            lock (m_SessionManager.UserSessions.SyncRoot)
             {
-                ITorretraClient clientObj = entry.Value as ITorretraClient;
-                IUserSession userSession = entry.Key as IUserSession;
-                if (clientObj != null && userSession != null && userSession.UserID == userId)
+                foreach (DictionaryEntry entry in m_SessionManager.UserSessions)
                 {
-                    SendEventToClient(clientObj, sender, data);
+                    ITorretraClient clientObj = entry.Value as ITorretraClient;
+                    IUserSession userSession = entry.Key as IUserSession;
+                    if (clientObj != null && userSession != null && userSession.UserID == userId)
+                    {
+                        SendEventToClient(clientObj, sender, data);
+                    }
                 }
             }
         }
@@ -879,10 +884,11 @@ namespace Torretra.MWS.Server.Core
 
         public void ExecuteServerAgentCommand(int command)
         {
+            ServiceController agent = null;
             try
             {
                 string hostName = Dns.GetHostName();
-                ServiceController agent = new ServiceController("Torretra.MWS.Server.Agent", hostName);
+                agent = new ServiceController("Torretra.MWS.Server.Agent", hostName);
                 switch (agent.Status)
                 {
                     // While the agent is in a pending state the command is dropped without being
@@ -906,6 +912,11 @@ namespace Torretra.MWS.Server.Core
             }
             catch
             {
+            }
+            finally
+            {
+                if (agent != null)
+                    agent.Close();
             }
         }
 
