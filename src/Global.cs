@@ -530,8 +530,10 @@ namespace Torretra.MWS.Server.Core
 
         public void SendMessageToClient(int userId, string msg, string caption)
         {
-            // The client is found through the session returned for the user id.
-            ITorretraClient clientObj = m_SessionManager.UserSessions[m_SessionManager.GetUserSession(userId)] as ITorretraClient;
+            // The client is found through the session returned for the user id; a user without a
+            // session gets nothing.
+            IUserSession userSession = m_SessionManager.GetUserSession(userId);
+            ITorretraClient clientObj = userSession != null ? m_SessionManager.UserSessions[userSession] as ITorretraClient : null;
             if (clientObj != null)
             {
                 MessageEventHandler dlgt = new MessageEventHandler(clientObj.ReceiveMessage);

@@ -74,6 +74,7 @@ namespace Torretra.MWS.Tests
 
             remote.RemoveSession(session);
             Assert.Equal("", remote.GetSessionInfo(4201));
+            remote.SendMessageToClient(4201, "gone", "Note");
         }
 
         [Fact]
