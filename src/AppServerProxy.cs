@@ -132,13 +132,13 @@ namespace Torretra.MWS.Server.Core
             object result = null;
             IAppServerComponentExecutor componentExecutor = component.ComponentExecutor;
             string name = (string) msg.Properties["__MethodName"];
-            object[] executionDate = null;
+            object[] executionData = null;
             object[] arguments = null;
 
             if (componentExecutor.CommandExists(name))
             {
                 arguments = (object[]) msg.Properties["__Args"];
-                result = componentExecutor.ExecuteCommand(name, 0, ref arguments, out executionDate);
+                result = componentExecutor.ExecuteCommand(name, 0, ref arguments, out executionData);
             }
             else
             {

@@ -270,7 +270,7 @@ namespace Torretra.MWS.Server.Core
                     Log.LogMsg(this, "Loading app settings into database...");
                     try
                     {
-                        IDataService ds = (IDataService)
+                        IDataService ds =
                             DataManagerObject.GetDataService("Torretra.MWS.Server.Data", "Torretra.MWS.Server.Data.ProcedureBasedDataService", m_procSetAppSetting);
                         if (ds != null)
                         {
@@ -321,13 +321,13 @@ namespace Torretra.MWS.Server.Core
                     if (HOSInstalled)
                     {
                         Torretra.Helpers.Profile.Registry reg = new Torretra.Helpers.Profile.Registry();
-                        object nailVersion = ((Torretra.Helpers.Profile.Profile)reg).GetValue(string.Empty, "Version");
-                        IDataService ds = (IDataService)
+                        object installedVersion = reg.GetValue(string.Empty, "Version");
+                        IDataService ds =
                                 DataManagerObject.GetDataService("Torretra.MWS.Server.Data", "Torretra.MWS.Server.Data.ProcedureBasedDataService", m_procSetInstalledVersion);
                         // The version write runs in a transaction; any error is logged and startup
                         // continues.
                         ds.UseTransaction = true;
-                        ds.GetData(nailVersion);
+                        ds.GetData(installedVersion);
                     }
                 }
                 catch (Exception ex)
@@ -346,8 +346,7 @@ namespace Torretra.MWS.Server.Core
                 Log.LogMsg(this, "Loading DE configuration into Torretra database...");
                 // laglob3_on is the inverse of Configuration_DE_off; the flag is stored inverted,
                 // so bvalue 0 means triggers run and 1 means they are switched off.
-                bool laglob3_on = SystemInfo.CurrentInfo.IsConfigurationDefined("Configuration_DE_off");
-                laglob3_on ^= true;
+                bool laglob3_on = !SystemInfo.CurrentInfo.IsConfigurationDefined("Configuration_DE_off");
                 try
                 {
                     // The row is inserted if missing and updated only when the value differs, so

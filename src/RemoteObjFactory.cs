@@ -12,7 +12,7 @@ namespace Torretra.MWS.Server.Core
     public class RemoteObjFactory : 
         RemoteObject , IRemoteObjFactory, IRemoteExecutor
     {
-        #region IAppServerObjFactory Members
+        #region IRemoteObjFactory Members
 
         public IAppServerGlobal AppServer
         {
