@@ -917,7 +917,7 @@ namespace Torretra.MWS.Server.Core
             finally
             {
                 if (agent != null)
-                    agent.Close();
+                    agent.Dispose();
             }
         }
 

@@ -78,6 +78,7 @@ namespace Torretra.MWS.Tests
             Assert.True(global.GetMemoryInfo() > 0);
             Assert.True(((IServerHelper)global).HOSInstalled);
             Assert.False(global.COSInstalled);
+            global.ExecuteServerAgentCommand(128);
         }
 
         [Fact]
