@@ -62,6 +62,7 @@ namespace Torretra.MWS.Tests
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Torretra\MWS"))
             {
                 key.SetValue("Region", "north");
+                key.SetValue("CustomerLanguage", "lv-LV");
             }
             Assert.Equal("tcp", global.AppSetting("protocol_NR_NCC"));
             Assert.Null(global.AppSetting("NoSuchSetting"));
@@ -74,7 +75,7 @@ namespace Torretra.MWS.Tests
             Assert.False(global.SafeMode);
             Assert.NotEqual(Guid.Empty, global.ServerIdentifier);
             Assert.Equal(AppServerRunMode.SERVER, global.RunMode);
-            Assert.False(String.IsNullOrEmpty(global.CurrentLanguage));
+            Assert.Equal("lv-LV", global.CurrentLanguage);
             Assert.True(global.GetMemoryInfo() > 0);
             Assert.True(((IServerHelper)global).HOSInstalled);
             Assert.False(global.COSInstalled);
